@@ -398,7 +398,7 @@ namespace TrainTimeTable
             this.btn_GpsSearch.Font = new System.Drawing.Font("Tahoma", 9F, System.Drawing.FontStyle.Regular);
             this.btn_GpsSearch.Location = new System.Drawing.Point(50, 34);
             this.btn_GpsSearch.Name = "btn_GpsSearch";
-            this.btn_GpsSearch.Size = new System.Drawing.Size(88, 20);
+            this.btn_GpsSearch.Size = new System.Drawing.Size(88, 24);
             this.btn_GpsSearch.TabIndex = 2;
             this.btn_GpsSearch.Text = "GPS未検出";
             this.btn_GpsSearch.Click += new System.EventHandler(this.btn_GpsSearch_Click);
@@ -408,7 +408,7 @@ namespace TrainTimeTable
             this.btn_StationSearch.Font = new System.Drawing.Font("Tahoma", 9F, System.Drawing.FontStyle.Regular);
             this.btn_StationSearch.Location = new System.Drawing.Point(144, 34);
             this.btn_StationSearch.Name = "btn_StationSearch";
-            this.btn_StationSearch.Size = new System.Drawing.Size(88, 20);
+            this.btn_StationSearch.Size = new System.Drawing.Size(88, 24);
             this.btn_StationSearch.TabIndex = 3;
             this.btn_StationSearch.Text = "時刻表検索";
             this.btn_StationSearch.Click += new System.EventHandler(this.btn_StationSearch_Click);
@@ -3178,7 +3178,7 @@ namespace TrainTimeTable
         private static string GetAssmblyDirecrtory()
         {
             Assembly myAssm = Assembly.GetExecutingAssembly();
-            return Path.GetDirectoryName(myAssm.GetName().CodeBase);
+            return Path.GetDirectoryName(myAssm.Location);
         }
 
         private static int CheckResolution()

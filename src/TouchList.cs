@@ -389,7 +389,7 @@ namespace TrainTimeTable
 
                                 if (bmp_Array[i] == null)
                                 {
-                                    bmp_Array[i] = new Bitmap(Width, _rowHeight, System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+                                    bmp_Array[i] = new Bitmap(Width, _rowHeight, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
                                     grf_Array[i] = Graphics.FromImage(bmp_Array[i]);
                                 }
 
@@ -503,7 +503,7 @@ namespace TrainTimeTable
                                         TotalMemory = GC.GetTotalMemory(false);
                                     }
 
-                                    bmp_Array[i] = new Bitmap(Width, _rowHeight, System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+                                    bmp_Array[i] = new Bitmap(Width, _rowHeight, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
                                     grf_Array[i] = Graphics.FromImage(bmp_Array[i]);
                                     if (i == _selectIndex)
                                     {
@@ -603,7 +603,7 @@ namespace TrainTimeTable
                         // and without it stale pixels would remain there.
                         if (_rowsHeight > 0 & _rowsHeight < Height)
                         {
-                            bmp_ = new Bitmap(Width, Height - _rowsHeight, System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+                            bmp_ = new Bitmap(Width, Height - _rowsHeight, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
                             grf_ = Graphics.FromImage(bmp_);
                             grf_.Clear(Color.White);
                             e.Graphics.DrawImage(bmp_, 0, _rowsHeight);
@@ -621,7 +621,7 @@ namespace TrainTimeTable
                     else
                     {
 
-                        bmp_ = new Bitmap(Width, Height, System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+                        bmp_ = new Bitmap(Width, Height, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
                         grf_ = Graphics.FromImage(bmp_);
                         grf_.Clear(Color.White);
                         e.Graphics.DrawImage(bmp_, 0, 0);
@@ -631,7 +631,7 @@ namespace TrainTimeTable
                 }
                 else
                 {
-                    bmp_ = new Bitmap(Width, Height, System.Drawing.Imaging.PixelFormat.Format16bppRgb565);
+                    bmp_ = new Bitmap(Width, Height, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
                     grf_ = Graphics.FromImage(bmp_);
                     grf_.Clear(Color.White);
                     e.Graphics.DrawImage(bmp_, 0, 0);
