@@ -7,6 +7,6 @@ port=${STUB_PORT:-8089}
 dotnet build tests/TrainTimeTable.Tests
 python3 stubs/server.py "$port" &
 server=$!
-trap 'kill $server' EXIT
+trap 'kill $server 2>/dev/null || true' EXIT
 for _ in $(seq 50); do (echo > /dev/tcp/127.0.0.1/$port) 2>/dev/null && break; sleep 0.1; done
 http_proxy=http://127.0.0.1:$port MONO_IOMAP=all xvfb-run -a dotnet test tests/TrainTimeTable.Tests --no-build

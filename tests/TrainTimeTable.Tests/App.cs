@@ -118,10 +118,10 @@ namespace TrainTimeTable.Tests
         }
 
         /// <summary>Clicks the control with the X pointer, as a user does, so the window has the keyboard.</summary>
-        public static void ClickWithPointer(Control control)
+        public static void ClickWithPointer(Control control, int y = 5)
         {
             IntPtr display = XOpenDisplay(IntPtr.Zero);
-            Point at = control.PointToScreen(new Point(5, 5));
+            Point at = control.PointToScreen(new Point(5, y));
             XTestFakeMotionEvent(display, -1, at.X, at.Y, 0);
             XTestFakeButtonEvent(display, 1, true, 0);
             XTestFakeButtonEvent(display, 1, false, 0);
@@ -140,6 +140,12 @@ namespace TrainTimeTable.Tests
 
         [DllImport("libXtst.so.6")]
         private static extern int XTestFakeButtonEvent(IntPtr display, uint button, bool press, ulong delay);
+
+        /// <summary>Raises a mouse event (OnMouseDown, OnMouseMove, OnMouseUp) on the list.</summary>
+        public void Touch(string onMouse, int x, int y)
+        {
+            typeof(Control).GetMethod(onMouse, Any).Invoke(List, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
+        }
 
         public static string Read(string path)
         {
