@@ -71,9 +71,10 @@ namespace TrainTimeTable
             using (Graphics g = Graphics.FromImage(board))
             using (Font timeFont = new Font("Tahoma", 11, FontStyle.Bold))
             using (Font remarkFont = new Font(Config.RemarkFont ?? "Tahoma", 10, FontStyle.Regular))
+            using (StringFormat oneLine = new StringFormat(StringFormatFlags.NoWrap))
             {
                 g.Clear(Color.Black);
-                g.DrawString(_title, remarkFont, Brushes.White, new RectangleF(2, 2, Width - 4, row));
+                g.DrawString(_title, remarkFont, Brushes.White, new RectangleF(2, 2, Width - 4, row), oneLine);
                 DrawDeparture(g, 2 + row, row, time1, cate1, dest1, timeFont, remarkFont);
                 DrawDeparture(g, 2 + row * 2, row, time2, cate2, dest2, timeFont, remarkFont);
             }
