@@ -101,6 +101,9 @@ namespace TrainTimeTable.Tests
                 Thread.Sleep(1100);
                 app.Open("高尾方面");
                 Assert.Equal(written, File.GetLastWriteTimeUtc(tbl));
+                app.Click("menu_Back");
+                Assert.Equal("select_table", app.Mode);
+                Assert.True(app.Get<UserControlPanel>("pnl_Header").Visible);
             }
         }
 
