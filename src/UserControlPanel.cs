@@ -9,8 +9,6 @@ namespace TrainTimeTable
     /// </summary>
     public class UserControlPanel : Panel
     {
-        private string _title = "";
-
         public Color BackColor1 { get; set; }
         public Color BackColor2 { get; set; }
         public bool Mode { get; set; }
@@ -26,11 +24,7 @@ namespace TrainTimeTable
         public string cate2 { get; set; }
         public string dest2 { get; set; }
 
-        public string Title
-        {
-            get { return _title; }
-            set { _title = value; Invalidate(); }
-        }
+        public string Title { get; set; }
 
         public UserControlPanel()
         {
@@ -44,16 +38,12 @@ namespace TrainTimeTable
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            if (Width <= 0 || Height <= 0)
-            {
-                return;
-            }
             if (Mode)
             {
                 GradientFill.Fill(e.Graphics, ClientRectangle, BackColor1, BackColor2, GradientFill.FillDirection.TopToBottom);
                 using (Font font = new Font("Tahoma", 10, FontStyle.Bold))
                 {
-                    e.Graphics.DrawString(_title, font, Brushes.Black, 4, 9);
+                    e.Graphics.DrawString(Title, font, Brushes.Black, 4, 9);
                 }
                 return;
             }
@@ -74,7 +64,7 @@ namespace TrainTimeTable
             using (StringFormat oneLine = new StringFormat(StringFormatFlags.NoWrap))
             {
                 g.Clear(Color.Black);
-                g.DrawString(_title, remarkFont, Brushes.White, new RectangleF(2, 2, Width - 4, row), oneLine);
+                g.DrawString(Title, remarkFont, Brushes.White, new RectangleF(2, 2, Width - 4, row), oneLine);
                 DrawDeparture(g, 2 + row, row, time1, cate1, dest1, timeFont, remarkFont);
                 DrawDeparture(g, 2 + row * 2, row, time2, cate2, dest2, timeFont, remarkFont);
             }

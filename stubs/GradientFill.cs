@@ -12,14 +12,13 @@ namespace TrainTimeTable
             TopToBottom
         }
 
-        public static bool Fill(Graphics gr, Rectangle rc, Color startColor, Color endColor, FillDirection fillDir)
+        public static void Fill(Graphics gr, Rectangle rc, Color startColor, Color endColor, FillDirection fillDir)
         {
             LinearGradientMode mode = fillDir == FillDirection.TopToBottom ? LinearGradientMode.Vertical : LinearGradientMode.Horizontal;
             using (LinearGradientBrush brush = new LinearGradientBrush(rc, startColor, endColor, mode))
             {
                 gr.FillRectangle(brush, rc);
             }
-            return true;
         }
     }
 }

@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using TrainTimeTable;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -69,9 +68,9 @@ namespace TrainTimeTable.Tests
             typeof(FormMain).GetField(name, Any).SetValue(Form, value);
         }
 
-        public object Call(string name, params object[] args)
+        public void Call(string name, params object[] args)
         {
-            return typeof(FormMain).GetMethod(name, Any).Invoke(Form, args);
+            typeof(FormMain).GetMethod(name, Any).Invoke(Form, args);
         }
 
         public void Click(string menuOrButton)
