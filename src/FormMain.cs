@@ -1637,8 +1637,7 @@ namespace TrainTimeTable
                 sfd.FilterIndex = 1;
                 if (sfd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
-                    this.File_Path = sfd.FileName;
-                    using (StreamWriter sw = new StreamWriter(File_Path, false, Encoding.GetEncoding("shift_jis")))
+                    using (StreamWriter sw = new StreamWriter(sfd.FileName, false, Encoding.GetEncoding("shift_jis")))
                     {
                         sw.Write(tbl_title + tbl_remark + tbl_time);
                     }
@@ -3004,6 +3003,7 @@ namespace TrainTimeTable
                                 {
                                     case "select_gps":
                                         this.txt_Station.Text = (string)dv_Data[this._selectIndex]["VALUE"];
+                                        this.sfcode = "";
                                         search_click();
 
                                         break;

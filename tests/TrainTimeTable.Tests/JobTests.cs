@@ -167,6 +167,8 @@ namespace TrainTimeTable.Tests
                 Assert.Equal(1, lines.Count(l => l == "[SAT]"));
                 Assert.Equal(1, lines.Count(l => l == "[SUN][HOL]"));
                 Assert.Equal(new[] { "A:快速;[快速]", "B:特急;[特急]", "a:高尾;高尾行", "b:青梅;青梅行", "c:松本;松本行" }, lines.Where(l => System.Text.RegularExpressions.Regex.IsMatch(l, "^[a-zA-Z]:")));
+                app.Click("menu_ReGet");
+                Assert.True(File.Exists(target));
 
                 app.OnDialog = dialog => dialog.Controls.OfType<Button>().Single(b => b.Text == "Cancel").PerformClick();
                 app.Click("menu_NextTrain");
@@ -227,12 +229,15 @@ namespace TrainTimeTable.Tests
             {
                 using (App app = new App())
                 {
+                    app.Search("新宿");
+                    app.Open("新宿三丁目");
                     app.Click("btn_GpsSearch");
                     Assert.Equal("select_gps", app.Mode);
                     Assert.Equal(new[] { "0 最寄駅を選択", "1 新宿", "1 新宿三丁目" }, app.Rows());
-                    app.Open("新宿三丁目");
-                    Assert.Equal("新宿三丁目", app.Get<TextBox>("txt_Station").Text);
-                    Assert.Contains("0 都営新宿線", app.Rows());
+                    app.Open("新宿");
+                    Assert.Equal("新宿", app.Get<TextBox>("txt_Station").Text);
+                    app.Open("新宿"); // by name, 新宿 also matches 新宿三丁目: the candidates come first, as from the button
+                    Assert.Contains("0 JR中央線快速", app.Rows());
                 }
                 Environment.SetEnvironmentVariable("GPS_POSITION", "34.7025,135.4959");
                 using (App app = new App())
