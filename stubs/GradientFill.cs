@@ -8,14 +8,12 @@ namespace TrainTimeTable
     {
         public enum FillDirection
         {
-            LeftToRight,
             TopToBottom
         }
 
         public static void Fill(Graphics gr, Rectangle rc, Color startColor, Color endColor, FillDirection fillDir)
         {
-            LinearGradientMode mode = fillDir == FillDirection.TopToBottom ? LinearGradientMode.Vertical : LinearGradientMode.Horizontal;
-            using (LinearGradientBrush brush = new LinearGradientBrush(rc, startColor, endColor, mode))
+            using (LinearGradientBrush brush = new LinearGradientBrush(rc, startColor, endColor, LinearGradientMode.Vertical))
             {
                 gr.FillRectangle(brush, rc);
             }
