@@ -148,6 +148,7 @@ namespace TrainTimeTable
         private Regex r;
         private Match m;
         private int _selectIndex;
+        private string _tableValue;
         private string[] sp_Time;
         private int Count;
         private int int_width_count;
@@ -784,7 +785,11 @@ namespace TrainTimeTable
                     txt_Station.Focus();
                     tlb_Main.ReLoad();
                 }
-                //
+                // Letters typed into the station box are its text, not the shortcuts below.
+                if (txt_Station.Focused)
+                {
+                    return;
+                }
                 if (e.KeyCode == System.Windows.Forms.Keys.Q)
                 {
                     try
@@ -1017,7 +1022,7 @@ namespace TrainTimeTable
                     }
                     if (tlb_Main.RowsHeight - tlb_Main.Height >= tlb_Main.RowHeight * tlb_Main.SelectedIndex - tlb_Main.RowHeight)
                     {
-                        tlb_Main.ScrollTop = tlb_Main.RowHeight * tlb_Main.SelectedIndex - tlb_Main.RowHeight;
+                        tlb_Main.ScrollTop = Math.Max(0, tlb_Main.RowHeight * tlb_Main.SelectedIndex - tlb_Main.RowHeight);
                     }
                     else if (tlb_Main.RowsHeight - tlb_Main.Height < 0)
                     {
@@ -1196,6 +1201,7 @@ namespace TrainTimeTable
                 FormConfig.cmb_TimeFont.Text = "";
                 FormConfig.cmb_TimeFont.Items.Clear();
                 FormConfig.cmb_TimeFont.BeginUpdate();
+                FormConfig.cmb_TimeFont.EndUpdate();
 
 
                 //コンフィグ
@@ -2984,6 +2990,7 @@ namespace TrainTimeTable
                         {
                             if ((string)dv_DataStation[this._selectIndex]["FLAG"] == "1")
                             {
+                                this._tableValue = (string)dv_DataStation[this._selectIndex]["VALUE"];
                                 Reget_Table();
                             }
                         }
@@ -3073,10 +3080,10 @@ namespace TrainTimeTable
                     }
                 }
             }
-            // The selected row's VALUE is a page name taken from the TimeStation link. Both the
-            // cache path and the download name are derived from it.
-            this.File_Path = GetAssmblyDirecrtory() + "\\data\\" + Path.GetFileNameWithoutExtension((string)dv_DataStation[this._selectIndex]["VALUE"]).Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".tbl";
-            Down_Url = dv_DataStation[this._selectIndex]["VALUE"].ToString().Replace(".tbl", "").Replace(".shtml", "") + flag_week + ".shtml";
+            // The opened row's VALUE is a page name taken from the TimeStation link. Both the
+            // cache path and the download name are derived from it, also on the reload at 03:00.
+            this.File_Path = GetAssmblyDirecrtory() + "\\data\\" + Path.GetFileNameWithoutExtension(this._tableValue).Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".tbl";
+            Down_Url = this._tableValue.Replace(".tbl", "").Replace(".shtml", "") + flag_week + ".shtml";
 
             if (!File.Exists(this.File_Path))
             {
@@ -3134,6 +3141,7 @@ namespace TrainTimeTable
         {
             tlb_Main.Focus();
             this.Mouse_y = e.Y;
+            this._selectIndex = tlb_Main.SelectedIndex;
         }
         private void Table_Timer_Tick(object sender, System.EventArgs e)
         {
@@ -3197,6 +3205,7 @@ namespace TrainTimeTable
                 else
                 {
                     val = (int)rk.GetValue("LogicalPixelsY");
+                    rk.Close();
                 }
             }
             catch (Exception ex)

@@ -606,6 +606,7 @@ namespace TrainTimeTable
                             bmp_ = new Bitmap(Width, Height - _rowsHeight, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
                             grf_ = Graphics.FromImage(bmp_);
                             grf_.Clear(Color.White);
+                            grf_.Dispose();
                             e.Graphics.DrawImage(bmp_, 0, _rowsHeight);
                             bmp_.Dispose();
 
@@ -624,6 +625,7 @@ namespace TrainTimeTable
                         bmp_ = new Bitmap(Width, Height, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
                         grf_ = Graphics.FromImage(bmp_);
                         grf_.Clear(Color.White);
+                        grf_.Dispose();
                         e.Graphics.DrawImage(bmp_, 0, 0);
                         bmp_.Dispose();
 
@@ -634,6 +636,7 @@ namespace TrainTimeTable
                     bmp_ = new Bitmap(Width, Height, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
                     grf_ = Graphics.FromImage(bmp_);
                     grf_.Clear(Color.White);
+                    grf_.Dispose();
                     e.Graphics.DrawImage(bmp_, 0, 0);
                     bmp_.Dispose();
 
@@ -720,6 +723,7 @@ namespace TrainTimeTable
                             g.FillRectangle(new SolidBrush(Color.White), 0, y, Width, _height);
                         }
 
+                        fnt_ListMain.Dispose();
                         fnt_ListMain = new Font("Tahoma", _ListFontSize, FontStyle.Regular);
                         rectF = new RectangleF(15, 5, Width - 15, _height - 5);
                         g.DrawString((string)_row_data["NAME"], fnt_ListMain, new SolidBrush(Color.Black), rectF);
@@ -1205,11 +1209,11 @@ namespace TrainTimeTable
                 if (!string.IsNullOrEmpty(RRGGBB) && RRGGBB.ToString().Length == 6)
                 {
 
-                    str_red = "0x" + Strings.Mid(RRGGBB, 1, 2);
-                    str_green = "0x" + Strings.Mid(RRGGBB, 3, 2);
-                    str_blue = "0x" + Strings.Mid(RRGGBB, 5, 2);
+                    str_red = Strings.Mid(RRGGBB, 1, 2);
+                    str_green = Strings.Mid(RRGGBB, 3, 2);
+                    str_blue = Strings.Mid(RRGGBB, 5, 2);
 
-                    if (IsNumeric(str_red) & IsNumeric(str_green) & IsNumeric(str_blue))
+                    if (System.Text.RegularExpressions.Regex.IsMatch(str_red + str_green + str_blue, "^[0-9A-Fa-f]+$"))
                     {
                         ret = true;
                     }
@@ -1264,6 +1268,7 @@ namespace TrainTimeTable
                 else
                 {
                     ret = (int)reg.GetValue("LogicalPixelsY");
+                    reg.Close();
                 }
 
             }

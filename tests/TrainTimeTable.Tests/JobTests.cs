@@ -94,6 +94,12 @@ namespace TrainTimeTable.Tests
                     Assert.Equal(app.Board.time1.Substring(0, 2), app.List.NextTime);
                 }
 
+                app.Set("_selectIndex", 4); // a timetable row, as the keys and the scroll to the next departure leave it
+                app.Set("NowDay", "");
+                app.Call("Table_Timer_Tick", app.Form, EventArgs.Empty);
+                Assert.Equal(tbl, app.Get<string>("File_Path").Replace('\\', '/'));
+                Assert.StartsWith(Title, app.Board.Title);
+
                 DateTime written = File.GetLastWriteTimeUtc(tbl);
                 app.Key(Keys.Left);
                 Assert.Equal("select_table", app.Mode);
@@ -212,12 +218,16 @@ namespace TrainTimeTable.Tests
                     Assert.Equal(menu == "menu_Led", app.Board.Visible);
                     Assert.Equal(menu == "menu_Search", search.Visible && search.Mode);
                 }
+                app.List.Focus();
                 foreach (Keys key in new[] { Keys.W, Keys.E, Keys.Q })
                 {
                     app.Key(key);
                     Assert.Equal(key == Keys.W, app.Board.Visible);
                     Assert.Equal(key == Keys.Q, search.Visible && search.Mode);
                 }
+                Assert.True(app.Get<TextBox>("txt_Station").Focused);
+                app.Key(Keys.W);
+                Assert.True(search.Visible && search.Mode);
             }
         }
 
@@ -269,6 +279,10 @@ namespace TrainTimeTable.Tests
                 Assert.True(app.Get<Button>("btn_StationSearch").Focused);
                 app.Key(Keys.Down);
                 Assert.True(app.List.Focused);
+                App.ClickWithPointer(app.List, app.List.RowHeight * 4 + 5);
+                Assert.Equal(4, app.List.SelectedIndex);
+                app.Key(Keys.Enter);
+                Assert.StartsWith("東京駅 JR東海道線 熱海方面", app.Board.Title);
             }
         }
 
