@@ -1175,14 +1175,15 @@ namespace TrainTimeTable
 
 
         /// <summary>
-        /// This accepts only ASCII digits 0-9 and needs at least one digit.
+        /// This accepts ASCII digits 0-9, or a 0x-prefixed hex number such as Check_Color builds,
+        /// and needs at least one digit.
         /// </summary>
         public static bool IsNumeric(string stTarget)
         {
             bool ret;
 
             ret = false;
-            if (System.Text.RegularExpressions.Regex.IsMatch(stTarget, @"^[0-9]+$"))
+            if (System.Text.RegularExpressions.Regex.IsMatch(stTarget, @"^([0-9]+|0x[0-9A-Fa-f]+)$"))
             {
                 ret = true;
             }
@@ -1209,11 +1210,11 @@ namespace TrainTimeTable
                 if (!string.IsNullOrEmpty(RRGGBB) && RRGGBB.ToString().Length == 6)
                 {
 
-                    str_red = Strings.Mid(RRGGBB, 1, 2);
-                    str_green = Strings.Mid(RRGGBB, 3, 2);
-                    str_blue = Strings.Mid(RRGGBB, 5, 2);
+                    str_red = "0x" + Strings.Mid(RRGGBB, 1, 2);
+                    str_green = "0x" + Strings.Mid(RRGGBB, 3, 2);
+                    str_blue = "0x" + Strings.Mid(RRGGBB, 5, 2);
 
-                    if (System.Text.RegularExpressions.Regex.IsMatch(str_red + str_green + str_blue, "^[0-9A-Fa-f]+$"))
+                    if (IsNumeric(str_red) & IsNumeric(str_green) & IsNumeric(str_blue))
                     {
                         ret = true;
                     }
