@@ -558,7 +558,7 @@ namespace TrainTimeTable
                 dt_Bookmark.Columns.Add("NAME", System.Type.GetType("System.String"));
                 dt_Bookmark.Columns.Add("VALUE", System.Type.GetType("System.String"));
 
-                string path = GetAssmblyDirecrtory() + "\\bookmark.txt";
+                string path = GetAssemblyDirectory() + "\\bookmark.txt";
                 if (File.Exists(path))
                 {
                     string Line="";
@@ -597,7 +597,7 @@ namespace TrainTimeTable
                 // and at 192 dpi it is 130 px.
                 pnl_Header2.Height = 10 + (int)(60 * (_Resolution / 96.0));
 
-                ConfigFileName = GetAssmblyDirecrtory() + "\\config.xml";
+                ConfigFileName = GetAssemblyDirectory() + "\\config.xml";
                 if (File.Exists(ConfigFileName))
                 {
                     // 読み込むデシリアライズ
@@ -1384,7 +1384,7 @@ namespace TrainTimeTable
                 str_Title_Week = " 平日";
                 // Any existing DW suffix is removed before the chosen one is added. For example,
                 // "xxx_DW1" becomes "xxx_DW0" for both the cache path and the download page.
-                this.File_Path = GetAssmblyDirecrtory() + "\\data\\" + Path.GetFileNameWithoutExtension(this.File_Path).Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".tbl";
+                this.File_Path = GetAssemblyDirectory() + "\\data\\" + Path.GetFileNameWithoutExtension(this.File_Path).Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".tbl";
                 Down_Url = Down_Url.Replace(".shtml", "").Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".shtml";
 
                 // The site is contacted only when no cached file exists for this day type. The
@@ -1425,7 +1425,7 @@ namespace TrainTimeTable
                 tlb_Main.ItemData = null;
                 flag_week = "_DW1";
                 str_Title_Week = " 土曜";
-                this.File_Path = GetAssmblyDirecrtory() + "\\data\\" + Path.GetFileNameWithoutExtension(this.File_Path).Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".tbl";
+                this.File_Path = GetAssemblyDirectory() + "\\data\\" + Path.GetFileNameWithoutExtension(this.File_Path).Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".tbl";
                 Down_Url = Down_Url.Replace(".shtml", "").Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".shtml";
 
                 if (!File.Exists(File_Path))
@@ -1463,7 +1463,7 @@ namespace TrainTimeTable
                 tlb_Main.ItemData = null;
                 flag_week = "_DW2";
                 str_Title_Week = " 休日";
-                this.File_Path = GetAssmblyDirecrtory() + "\\data\\" + Path.GetFileNameWithoutExtension(this.File_Path).Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".tbl";
+                this.File_Path = GetAssemblyDirectory() + "\\data\\" + Path.GetFileNameWithoutExtension(this.File_Path).Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".tbl";
                 Down_Url = Down_Url.Replace(".shtml", "").Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".shtml";
 
                 if (!File.Exists(File_Path))
@@ -1507,7 +1507,7 @@ namespace TrainTimeTable
                         // the same whichever day was open when it was added.
                         hash_Bookmark.Add(key,pnl_Header2.Title.Replace("平日","").Replace("土曜","").Replace("休日","").Trim());
 
-                        string path = GetAssmblyDirecrtory() + "\\bookmark.txt";
+                        string path = GetAssemblyDirectory() + "\\bookmark.txt";
                         // The whole bookmark file is rewritten from the Hashtable each time a
                         // bookmark is added.
                         if (File.Exists(path))
@@ -1549,7 +1549,7 @@ namespace TrainTimeTable
                             hash_Bookmark.Remove((string)tlb_Main.ItemData[tlb_Main.SelectedIndex]["VALUE"]);
                         }
 
-                        string path = GetAssmblyDirecrtory() + "\\bookmark.txt";
+                        string path = GetAssemblyDirectory() + "\\bookmark.txt";
                         if (File.Exists(path))
                         {
                             File.Delete(path);
@@ -1591,19 +1591,19 @@ namespace TrainTimeTable
 
                 flag_week = "_DW0";
                 str_Title_Week = " 平日";
-                this.File_Path = GetAssmblyDirecrtory() + "\\data\\" + Path.GetFileNameWithoutExtension(this.File_Path).Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".tbl";
+                this.File_Path = GetAssemblyDirectory() + "\\data\\" + Path.GetFileNameWithoutExtension(this.File_Path).Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".tbl";
                 Down_Url = Down_Url.Replace(".shtml", "").Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".shtml";
                 GetTimetable("http://timetable.ekitan.com/train/TimeStation/", Down_Url, true);
 
                 flag_week = "_DW1";
                 str_Title_Week = " 土曜";
-                this.File_Path = GetAssmblyDirecrtory() + "\\data\\" + Path.GetFileNameWithoutExtension(this.File_Path).Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".tbl";
+                this.File_Path = GetAssemblyDirectory() + "\\data\\" + Path.GetFileNameWithoutExtension(this.File_Path).Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".tbl";
                 Down_Url = Down_Url.Replace(".shtml", "").Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".shtml";
                 GetTimetable("http://timetable.ekitan.com/train/TimeStation/", Down_Url, true);
 
                 flag_week = "_DW2";
                 str_Title_Week = " 休日";
-                this.File_Path = GetAssmblyDirecrtory() + "\\data\\" + Path.GetFileNameWithoutExtension(this.File_Path).Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".tbl";
+                this.File_Path = GetAssemblyDirectory() + "\\data\\" + Path.GetFileNameWithoutExtension(this.File_Path).Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".tbl";
                 Down_Url = Down_Url.Replace(".shtml", "").Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".shtml";
                 GetTimetable("http://timetable.ekitan.com/train/TimeStation/", Down_Url, true);
 
@@ -1632,13 +1632,13 @@ namespace TrainTimeTable
                     tbl_remark = tbl_remark + al[i] + "\n";
                 }
 
-                if (!System.IO.Directory.Exists(GetAssmblyDirecrtory() + "\\data\\")) { System.IO.Directory.CreateDirectory(GetAssmblyDirecrtory() + "\\data\\"); }
+                if (!System.IO.Directory.Exists(GetAssemblyDirectory() + "\\data\\")) { System.IO.Directory.CreateDirectory(GetAssemblyDirectory() + "\\data\\"); }
 
                 SaveFileDialog sfd = new SaveFileDialog();
                 // The suggested file name comes from the last fetched page title, with spaces
                 // replaced by underscores.
                 sfd.FileName = title.Trim().Replace(" ", "_") + ".tbl";
-                sfd.InitialDirectory = GetAssmblyDirecrtory();
+                sfd.InitialDirectory = GetAssemblyDirectory();
                 sfd.Filter = "tblファイル(*.tbl)|*.tbl|すべてのファイル(*.*)|*.*";
                 sfd.FilterIndex = 1;
                 if (sfd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
@@ -2494,14 +2494,14 @@ namespace TrainTimeTable
                         }
                     }
 
-                    if (!System.IO.Directory.Exists(GetAssmblyDirecrtory() + "\\data\\")) { System.IO.Directory.CreateDirectory(GetAssmblyDirecrtory() + "\\data\\"); }
+                    if (!System.IO.Directory.Exists(GetAssemblyDirectory() + "\\data\\")) { System.IO.Directory.CreateDirectory(GetAssemblyDirectory() + "\\data\\"); }
 
                     if (flag == false)
                     {
                         // The cache file name follows the page name, for example "xxx_DW0.shtml"
                         // becomes "data\xxx_DW0.tbl". Weekday() and the related methods rebuild
                         // the same path to test for a cached copy.
-                        this.File_Path = GetAssmblyDirecrtory() + "\\data\\" + Path.GetFileNameWithoutExtension(file) + ".tbl";
+                        this.File_Path = GetAssemblyDirectory() + "\\data\\" + Path.GetFileNameWithoutExtension(file) + ".tbl";
                         using (StreamWriter sw = new StreamWriter(File_Path, false, Encoding.GetEncoding("shift_jis")))
                         {
                             sw.Write(tbl_title + tbl_remark + tbl_time);
@@ -3082,7 +3082,7 @@ namespace TrainTimeTable
             }
             // The opened row's VALUE is a page name taken from the TimeStation link. Both the
             // cache path and the download name are derived from it, also on the reload at 03:00.
-            this.File_Path = GetAssmblyDirecrtory() + "\\data\\" + Path.GetFileNameWithoutExtension(this._tableValue).Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".tbl";
+            this.File_Path = GetAssemblyDirectory() + "\\data\\" + Path.GetFileNameWithoutExtension(this._tableValue).Replace("_DW0", "").Replace("_DW1", "").Replace("_DW2", "") + flag_week + ".tbl";
             Down_Url = this._tableValue.Replace(".tbl", "").Replace(".shtml", "") + flag_week + ".shtml";
 
             if (!File.Exists(this.File_Path))
@@ -3183,7 +3183,7 @@ namespace TrainTimeTable
 
         #region 共通処理
 
-        private static string GetAssmblyDirecrtory()
+        private static string GetAssemblyDirectory()
         {
             Assembly myAssm = Assembly.GetExecutingAssembly();
             return Path.GetDirectoryName(myAssm.Location);
@@ -3214,16 +3214,16 @@ namespace TrainTimeTable
             }
             return val;
         }
-        private void Error_Log(string place, string massage)
+        private void Error_Log(string place, string message)
         {
-            string path_Folder = GetAssmblyDirecrtory();
+            string path_Folder = GetAssemblyDirectory();
             string str = "";
             try
             {
 
                 // Commas and newlines in the message are replaced with full-width characters so
                 // that each log entry stays one comma-separated line.
-                str = DateAndTime.Now + "," + place + "," + massage.Replace(",", "，").Replace("\n", "　") + "\n";
+                str = DateAndTime.Now + "," + place + "," + message.Replace(",", "，").Replace("\n", "　") + "\n";
                 using (StreamWriter sw = new StreamWriter(path_Folder + "\\Error_Log.txt", true, Encoding.GetEncoding("shift_jis")))
                 {
                     sw.Write(str);

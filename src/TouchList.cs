@@ -649,7 +649,7 @@ namespace TrainTimeTable
                 // Error_Log.txt next to the assembly, using Shift_JIS. Commas and newlines in the
                 // message are replaced with full-width characters so the line keeps its field
                 // count.
-                string dir = GetAssmblyDirecrtory();
+                string dir = GetAssemblyDirectory();
                 string data = "";
                 data = DateTime.Now.ToString() + "," + "OnPaint" + "," + ex.Message.Replace(",", "，").Replace("\n", "　") + "\n";
 
@@ -1338,7 +1338,7 @@ namespace TrainTimeTable
         }
 
 
-        private static string GetAssmblyDirecrtory()
+        private static string GetAssemblyDirectory()
         {
             //アセンブリ情報セット
             System.Reflection.Assembly assm = System.Reflection.Assembly.GetExecutingAssembly();
