@@ -305,9 +305,9 @@ namespace TrainTimeTable
                 _selectIndex = -1;
                 _Resolution = CheckResolution();
                 this.InitializeComponent();
-                this.MouseDown += new System.Windows.Forms.MouseEventHandler(ClassListboxEx_MouseDown);
-                this.MouseMove += new System.Windows.Forms.MouseEventHandler(ClassListboxEx_MouseMove);
-                this.MouseUp += new System.Windows.Forms.MouseEventHandler(ClassListboxEx_MouseUp);
+                this.MouseDown += new System.Windows.Forms.MouseEventHandler(TouchList_MouseDown);
+                this.MouseMove += new System.Windows.Forms.MouseEventHandler(TouchList_MouseMove);
+                this.MouseUp += new System.Windows.Forms.MouseEventHandler(TouchList_MouseUp);
                 Flick_Timer.Tick += new System.EventHandler(Flick_Timer_Tick);
                 this.Resize += new System.EventHandler(TouchList_Resize);
 
@@ -886,7 +886,7 @@ namespace TrainTimeTable
 
         }
 
-        private void ClassListboxEx_MouseDown(object sender, MouseEventArgs e)
+        private void TouchList_MouseDown(object sender, MouseEventArgs e)
         {
             try
             {
@@ -950,7 +950,7 @@ namespace TrainTimeTable
         }
 
 
-        private void ClassListboxEx_MouseMove(object sender, MouseEventArgs e)
+        private void TouchList_MouseMove(object sender, MouseEventArgs e)
         {
             try
             {
@@ -999,7 +999,7 @@ namespace TrainTimeTable
         }
 
 
-        private void ClassListboxEx_MouseUp(object sender, MouseEventArgs e)
+        private void TouchList_MouseUp(object sender, MouseEventArgs e)
         {
             try
             {
