@@ -1722,8 +1722,7 @@ namespace TrainTimeTable
                         {
                             if (_node != null && _node.Name == "station" && _node.HasChildNodes)
                             {
-                                System.Xml.XmlNode childNode = _xmlDocument.DocumentElement;
-                                childNode = _node.FirstChild;
+                                System.Xml.XmlNode childNode = _node.FirstChild;
                                 while (childNode != null)
                                 {
                                     // Only the first name child of each station node is used, one
@@ -3191,9 +3190,8 @@ namespace TrainTimeTable
 
         private static int CheckResolution()
         {
-            int val = 0;
             // 96 dpi is the fallback when the display key is missing.
-            val = 96;
+            int val = 96;
             Microsoft.Win32.RegistryKey rk = null;
             try
             {

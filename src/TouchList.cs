@@ -650,8 +650,7 @@ namespace TrainTimeTable
                 // message are replaced with full-width characters so the line keeps its field
                 // count.
                 string dir = GetAssemblyDirectory();
-                string data = "";
-                data = DateTime.Now.ToString() + "," + "OnPaint" + "," + ex.Message.Replace(",", "，").Replace("\n", "　") + "\n";
+                string data = DateTime.Now.ToString() + "," + "OnPaint" + "," + ex.Message.Replace(",", "，").Replace("\n", "　") + "\n";
 
                 StreamWriter sw = new StreamWriter(dir + "\\" + "Error_Log.txt", true, System.Text.Encoding.GetEncoding("shift_jis"));
                 using (sw)
@@ -781,7 +780,7 @@ namespace TrainTimeTable
 
                             color_font = Color.Black;
 
-                            if (!string.IsNullOrEmpty(str_Value.Trim()) == true)
+                            if (!string.IsNullOrEmpty(str_Value.Trim()))
                             {
                                 Count += 1;
 
@@ -1148,7 +1147,6 @@ namespace TrainTimeTable
         public static Color Get_Color(string RRGGBB, Color Default_Color)
         {
             Color clr;
-            clr = new Color();
 
             string str_red = "";
             string str_green = "";
@@ -1157,7 +1155,7 @@ namespace TrainTimeTable
 
             try
             {
-                if (!string.IsNullOrEmpty(RRGGBB) && RRGGBB.ToString().Length == 6)
+                if (!string.IsNullOrEmpty(RRGGBB) && RRGGBB.Length == 6)
                 {
                     str_red = Strings.Mid(RRGGBB, 1, 2);
                     str_green = Strings.Mid(RRGGBB, 3, 2);
@@ -1200,14 +1198,13 @@ namespace TrainTimeTable
             string str_red = "";
             string str_green = "";
             string str_blue = "";
-            ret = false;
 
 
             try
             {
                 RRGGBB = RRGGBB.Replace("#", "");
 
-                if (!string.IsNullOrEmpty(RRGGBB) && RRGGBB.ToString().Length == 6)
+                if (!string.IsNullOrEmpty(RRGGBB) && RRGGBB.Length == 6)
                 {
 
                     str_red = "0x" + Strings.Mid(RRGGBB, 1, 2);
@@ -1297,7 +1294,7 @@ namespace TrainTimeTable
                 {
                     Array.Copy(array, b_value, minSize);
                 }
-                array = (b_value);
+                array = b_value;
 
             }
             catch (System.Exception ex)
@@ -1321,7 +1318,7 @@ namespace TrainTimeTable
                     Array.Copy(array, g_value, minSize);
                 }
 
-                array = (g_value);
+                array = g_value;
 
             }
             catch (System.Exception ex)
